@@ -25,6 +25,14 @@ internal static class CldApi
     public const uint CF_PLACEHOLDER_CREATE_FLAG_MARK_IN_SYNC = 0x00000002;
     public const uint CF_CONVERT_FLAG_MARK_IN_SYNC = 0x00000001;
 
+    // The NONE values of the other flag sets (cfapi.h), which the calls in CloudFile pass.
+    public const uint CF_CREATE_FLAG_NONE = 0;
+    public const uint CF_SET_IN_SYNC_FLAG_NONE = 0;
+    public const uint CF_HYDRATE_FLAG_NONE = 0;
+    public const uint CF_DEHYDRATE_FLAG_NONE = 0;
+    public const uint CF_SET_PIN_FLAG_NONE = 0;
+    public const uint CF_REVERT_FLAG_NONE = 0;
+
     public const uint CF_REGISTER_FLAG_UPDATE = 0x00000001;
     public const uint CF_REGISTER_FLAG_DISABLE_ON_DEMAND_POPULATION_ON_ROOT = 0x00000002;
     public const uint CF_REGISTER_FLAG_MARK_IN_SYNC_ON_ROOT = 0x00000004;

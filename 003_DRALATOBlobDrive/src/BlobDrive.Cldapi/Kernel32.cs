@@ -20,6 +20,7 @@ internal static class Kernel32
     public const uint FILE_SHARE_ALL = 0x00000007; // FILE_SHARE_READ|WRITE|DELETE
     public const uint OPEN_EXISTING = 3;
     public const uint FILE_FLAG_BACKUP_SEMANTICS = 0x02000000;
+    public const uint FILE_FLAG_NONE = 0;
 
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true, ExactSpelling = true)]
     public static extern SafeFileHandle CreateFileW(

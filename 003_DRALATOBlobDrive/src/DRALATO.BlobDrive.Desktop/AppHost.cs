@@ -11,7 +11,7 @@ internal interface IAppHost
     AppConfig Config { get; }
     SecretStore Secrets { get; }
 
-    DriveStatus StatusOf(string driveName);
+    DriveStatus? StatusOf(string driveName);
     string OverallStatus { get; }
     bool NeedsAttention { get; }
     /// <summary>True while sync is paused - by the tray menu or by a session lock.</summary>

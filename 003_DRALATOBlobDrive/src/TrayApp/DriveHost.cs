@@ -13,8 +13,8 @@ sealed class DriveHost : IDisposable
 {
     private readonly SemaphoreSlim _gate = new(1, 1);
 
-    public List<SyncEngine> Engines { get; private set; } = [];
-    public List<string>     Problems { get; private set; } = [];   // friendly reasons a drive didn't start
+    public IReadOnlyList<SyncEngine> Engines { get; private set; } = [];
+    public IReadOnlyList<string>     Problems { get; private set; } = [];   // friendly reasons a drive didn't start
     /// <summary>The configuration that is live right now — what the window should show.</summary>
     public AppConfig Config { get; private set; }
     public SecretStore Secrets { get; }
@@ -56,7 +56,7 @@ sealed class DriveHost : IDisposable
             try
             {
                 // credentials are resolved here, so a failure is easy to explain
-                provider = await ProviderFactory.CreateAsync(drive, Secrets.Get);
+                provider = await ProviderFactory.CreateAsync(drive, Secrets.Get, CancellationToken.None);
                 await SyncRootRegistrar.RegisterAsync(drive, drive.ResolveLocalPath());
                 var engine = new SyncEngine(Config, drive, provider);
                 engine.Start();

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Threading;
 using DRALATO.BlobDrive.Core;
+using DRALATO.BlobDrive.Sync;
 
 namespace DRALATO.BlobDrive;
 

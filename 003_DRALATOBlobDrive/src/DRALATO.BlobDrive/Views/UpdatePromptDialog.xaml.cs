@@ -2,9 +2,6 @@ using System.Windows;
 
 namespace DRALATO.BlobDrive.Views;
 
-/// <summary>What the user decided in the update prompt.</summary>
-public enum UpdateChoice { Later, UpdateNow, SkipVersion }
-
 /// <summary>
 /// The "update available" prompt: "Update now", "Skip this version" or "Remind me later".
 /// </summary>

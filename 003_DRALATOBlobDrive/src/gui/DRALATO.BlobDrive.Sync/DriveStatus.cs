@@ -4,8 +4,8 @@ namespace DRALATO.BlobDrive.Sync;
 /// "Syncing…", "N waiting to upload": never a bare spinner.</summary>
 public sealed record DriveStatus(
     string Name, string Root, long CachedBytes, long LimitBytes, int Files,
-    int PendingUploads, DateTime? LastSync, string? LastError,
-    bool SignInNeeded = false, bool Busy = false, bool Paused = false)
+    int PendingUploads, DateTime? LastSync, string? LastError = null,
+    bool SignInNeeded = false, bool Busy = false, bool Paused = false, bool Dirty = false)
 {
     public string Summary =>
         SignInNeeded ? "Sign-in needed" :

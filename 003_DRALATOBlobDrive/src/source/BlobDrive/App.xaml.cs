@@ -33,7 +33,7 @@ internal partial class App : Application, IAppHost
     private bool _updating;
     private bool _quitting;
 
-    public App(AppConfig config, SecretStore secrets, bool background, (string Name, string Path)? render)
+    public App(AppConfig config, SecretStore secrets, bool background, (string Name, string Path)? render = null)
     {
         _config = config ?? new AppConfig();
         _secrets = secrets;
@@ -151,7 +151,7 @@ internal partial class App : Application, IAppHost
                 ShowMainWindow();
             }
 
-            _tray.ReportProblems();
+            _tray.ReportProblems(startup: true);
             if (Environment.GetCommandLineArgs().Contains("--updated", StringComparer.OrdinalIgnoreCase))
                 _tray.Notify($"{Links.ProductName} updated", $"You now have version {Links.VersionText}. Your drives carried on as before.");
             StartUpdateChecks();
@@ -254,7 +254,7 @@ internal partial class App : Application, IAppHost
             var added = _host.Engines[^1];
             _tray?.Notify("Drive added", $"{added.Name} is in File Explorer.");
         }
-        _tray?.ReportProblems();
+        _tray?.ReportProblems(startup: true);
     }
 
     /// <summary>Opens a drive's folder, falling back to where it would be.</summary>
@@ -281,7 +281,7 @@ internal partial class App : Application, IAppHost
     public bool Paused => Engines.Count > 0 && Engines.All(e => e.Paused);
 
     /// <summary>Pauses (or resumes) syncing on every drive, queueing changes rather than dropping them.</summary>
-    public void SetPaused(bool paused, TimeSpan? duration)
+    public void SetPaused(bool paused, TimeSpan? duration = null)
     {
         foreach (var engine in Engines) engine.Paused = paused;
 
@@ -333,7 +333,7 @@ internal partial class App : Application, IAppHost
         // still offers it in case they change their mind.
         if (wasUnknown && _config.SkippedVersion != latest.Version.ToString(3))
             _tray?.Notify($"{Links.ProductName} {latest.Version.ToString(3)} is available",
-                "Click here to see what's new and update.", onOpen: () => OfferUpdateAsync(latest, automatic: true));
+                "Click here to see what's new and update.", onClick: () => OfferUpdateAsync(latest, automatic: true));
     }
 
     /// <summary>Checks now (always asks; it was asked for) and offers any update.</summary>

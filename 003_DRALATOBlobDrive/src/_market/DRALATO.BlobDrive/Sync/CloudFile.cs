@@ -8,8 +8,8 @@ namespace DRALATO.BlobDrive.Sync;
 /// <summary>Placeholder state of one file or folder as the kernel sees it.</summary>
 internal sealed record PlaceholderState(uint PinState, bool InSync, string? Identity)
 {
-    public bool Pinned => PinState == CfConstants.CF_PIN_STATE_PINNED;
-    public bool Unpinned => PinState == CfConstants.CF_PIN_STATE_UNPINNED;
+    public bool Pinned => PinState == CldApi.CF_PIN_STATE_PINNED;
+    public bool Unpinned => PinState == CldApi.CF_PIN_STATE_UNPINNED;
 }
 
 /// <summary>
@@ -35,26 +35,26 @@ internal static class CloudFile
     /// <summary>Current state of a file, or null when it isn't a placeholder of ours.</summary>
     public static unsafe PlaceholderState? GetState(string path)
     {
-        using var handle = Kernel32.CreateFileW(path, CfConstants.FILE_READ_ATTRIBUTES, CfConstants.FILE_SHARE_ALL, nint.Zero, CfConstants.OPEN_EXISTING, CfConstants.FILE_FLAG_BACKUP_SEMANTICS, nint.Zero);
+        using var handle = Kernel32.CreateFileW(path, Kernel32.FILE_READ_ATTRIBUTES, Kernel32.FILE_SHARE_ALL, nint.Zero, Kernel32.OPEN_EXISTING, Kernel32.FILE_FLAG_BACKUP_SEMANTICS, nint.Zero);
         if (handle.IsInvalid) return null;
 
         var buffer = stackalloc byte[InfoBufferSize];
         int hr = CldApi.CfGetPlaceholderInfo(handle.DangerousGetHandle(),
-            CfConstants.CF_PLACEHOLDER_INFO_BASIC, buffer, InfoBufferSize, out _);
+            CldApi.CF_PLACEHOLDER_INFO_BASIC, buffer, InfoBufferSize, out _);
         if (hr < 0 && hr != unchecked((int)0x800700EA)) return null; // not a placeholder
 
         var basic = (CF_PLACEHOLDER_BASIC_INFO*)buffer;
         int identityLength = (int)Math.Min(basic->FileIdentityLength, MaxIdentityLength);
         string? identity = identityLength > 0 ? System.Text.Encoding.UTF8.GetString(buffer + IdentityOffset, identityLength) : null;
 
-        return new PlaceholderState(basic->PinState, basic->InSyncState == CfConstants.CF_IN_SYNC_STATE_IN_SYNC, identity);
+        return new PlaceholderState(basic->PinState, basic->InSyncState == CldApi.CF_IN_SYNC_STATE_IN_SYNC, identity);
     }
 
     /// <summary>Create a cloud-only file placeholder inside <paramref name="parentFolder"/>.</summary>
     public static void CreateFilePlaceholder(string parentFolder, string fileName, string identity, long size, DateTimeOffset lastModified)
     {
         long fileTime = lastModified.UtcDateTime.ToFileTimeUtc();
-        Create(parentFolder, fileName, identity, size, fileTime, CfConstants.FILE_ATTRIBUTE_NORMAL, CfConstants.CF_PLACEHOLDER_CREATE_FLAG_MARK_IN_SYNC);
+        Create(parentFolder, fileName, identity, size, fileTime, CldApi.FILE_ATTRIBUTE_NORMAL, CldApi.CF_PLACEHOLDER_CREATE_FLAG_MARK_IN_SYNC);
     }
 
     /// <summary>Create a folder placeholder whose contents are created up front rather than on demand.</summary>
@@ -62,8 +62,8 @@ internal static class CloudFile
     {
         long now = DateTime.UtcNow.ToFileTimeUtc();
         Create(parentFolder, folderName, identity, 0, now,
-            CfConstants.FILE_ATTRIBUTE_DIRECTORY,
-            CfConstants.CF_PLACEHOLDER_CREATE_FLAG_MARK_IN_SYNC | CfConstants.CF_PLACEHOLDER_CREATE_FLAG_DISABLE_ON_DEMAND_POPULATION);
+            CldApi.FILE_ATTRIBUTE_DIRECTORY,
+            CldApi.CF_PLACEHOLDER_CREATE_FLAG_MARK_IN_SYNC | CldApi.CF_PLACEHOLDER_CREATE_FLAG_DISABLE_ON_DEMAND_POPULATION);
     }
 
     private static unsafe void Create(string parentFolder, string name, string identity, long size, long fileTime, uint attributes, uint flags)
@@ -86,7 +86,7 @@ internal static class CloudFile
             info.FsMetadata.BasicInfo.LastAccessTime = fileTime;
             info.FsMetadata.BasicInfo.FileAttributes = attributes;
 
-            int hr = CldApi.CfCreatePlaceholders(parentFolder, &info, 1, CfConstants.CF_CREATE_FLAG_NONE, out _);
+            int hr = CldApi.CfCreatePlaceholders(parentFolder, &info, 1, CldApi.CF_CREATE_FLAG_NONE, out _);
             if (hr < 0) Marshal.ThrowExceptionForHR(hr);
             if (info.Result < 0) Marshal.ThrowExceptionForHR(info.Result);
         }
@@ -103,7 +103,7 @@ internal static class CloudFile
         fixed (byte* idPtr = id)
         {
             int hr = CldApi.CfConvertToPlaceholder(handle.DangerousGetHandle(), idPtr, (uint)id.Length,
-                CfConstants.CF_CONVERT_FLAG_MARK_IN_SYNC, out _, nint.Zero);
+                CldApi.CF_CONVERT_FLAG_MARK_IN_SYNC, out _, nint.Zero);
             if (hr < 0) Marshal.ThrowExceptionForHR(hr);
         }
     }
@@ -112,17 +112,17 @@ internal static class CloudFile
     public static void MarkInSync(string path)
     {
         using var handle = OpenForWrite(path);
-        int hr = CldApi.CfSetInSyncState(handle.DangerousGetHandle(), CfConstants.CF_IN_SYNC_STATE_IN_SYNC, CfConstants.CF_SET_IN_SYNC_FLAG_NONE, nint.Zero);
+        int hr = CldApi.CfSetInSyncState(handle.DangerousGetHandle(), CldApi.CF_IN_SYNC_STATE_IN_SYNC, CldApi.CF_SET_IN_SYNC_FLAG_NONE, nint.Zero);
         if (hr < 0) Marshal.ThrowExceptionForHR(hr);
     }
 
     /// <summary>Fetch a placeholder's content now.</summary>
     public static void Hydrate(string path)
     {
-        using var handle = Kernel32.CreateFileW(path, CfConstants.FILE_READ_DATA | CfConstants.FILE_READ_ATTRIBUTES, CfConstants.FILE_SHARE_ALL, nint.Zero, CfConstants.OPEN_EXISTING, CfConstants.FILE_FLAG_NONE, nint.Zero);
+        using var handle = Kernel32.CreateFileW(path, Kernel32.FILE_READ_DATA | Kernel32.FILE_READ_ATTRIBUTES, Kernel32.FILE_SHARE_ALL, nint.Zero, Kernel32.OPEN_EXISTING, Kernel32.FILE_FLAG_NONE, nint.Zero);
         if (handle.IsInvalid) throw new IOException($"Can't open {path}", Marshal.GetHRForLastWin32Error());
 
-        int hr = CldApi.CfHydratePlaceholder(handle.DangerousGetHandle(), 0, -1, CfConstants.CF_HYDRATE_FLAG_NONE, nint.Zero);
+        int hr = CldApi.CfHydratePlaceholder(handle.DangerousGetHandle(), 0, -1, CldApi.CF_HYDRATE_FLAG_NONE, nint.Zero);
         if (hr < 0) Marshal.ThrowExceptionForHR(hr);
     }
 
@@ -132,7 +132,7 @@ internal static class CloudFile
     /// </summary>
     public static bool TryDehydrate(string path, bool resetPinState)
     {
-        int hr = CldApi.CfOpenFileWithOplock(path, CfConstants.CF_OPEN_FILE_FLAG_EXCLUSIVE | CfConstants.CF_OPEN_FILE_FLAG_WRITE_ACCESS, out nint protectedHandle);
+        int hr = CldApi.CfOpenFileWithOplock(path, CldApi.CF_OPEN_FILE_FLAG_EXCLUSIVE | CldApi.CF_OPEN_FILE_FLAG_WRITE_ACCESS, out nint protectedHandle);
         if (hr < 0) return false; // probably in use
 
         try
@@ -141,10 +141,10 @@ internal static class CloudFile
             try
             {
                 nint win32Handle = CldApi.CfGetWin32HandleFromProtectedHandle(protectedHandle);
-                hr = CldApi.CfDehydratePlaceholder(win32Handle, 0, -1, CfConstants.CF_DEHYDRATE_FLAG_NONE, nint.Zero);
+                hr = CldApi.CfDehydratePlaceholder(win32Handle, 0, -1, CldApi.CF_DEHYDRATE_FLAG_NONE, nint.Zero);
                 if (hr < 0) return false;
 
-                if (resetPinState) CldApi.CfSetPinState(win32Handle, CfConstants.CF_PIN_STATE_UNSPECIFIED, CfConstants.CF_SET_PIN_FLAG_NONE, nint.Zero);
+                if (resetPinState) CldApi.CfSetPinState(win32Handle, CldApi.CF_PIN_STATE_UNSPECIFIED, CldApi.CF_SET_PIN_FLAG_NONE, nint.Zero);
                 return true;
             }
             finally { CldApi.CfReleaseProtectedHandle(protectedHandle); }
@@ -158,14 +158,14 @@ internal static class CloudFile
         try
         {
             using var handle = OpenForWrite(path);
-            return CldApi.CfRevertPlaceholder(handle.DangerousGetHandle(), CfConstants.CF_REVERT_FLAG_NONE, nint.Zero) >= 0;
+            return CldApi.CfRevertPlaceholder(handle.DangerousGetHandle(), CldApi.CF_REVERT_FLAG_NONE, nint.Zero) >= 0;
         }
         catch { return false; }
     }
 
     private static SafeFileHandle OpenForWrite(string path)
     {
-        var handle = Kernel32.CreateFileW(path, CfConstants.WRITE_DAC | CfConstants.FILE_WRITE_ATTRIBUTES | CfConstants.FILE_READ_ATTRIBUTES, CfConstants.FILE_SHARE_ALL, nint.Zero, CfConstants.OPEN_EXISTING, CfConstants.FILE_FLAG_BACKUP_SEMANTICS, nint.Zero);
+        var handle = Kernel32.CreateFileW(path, Kernel32.WRITE_DAC | Kernel32.FILE_WRITE_ATTRIBUTES | Kernel32.FILE_READ_ATTRIBUTES, Kernel32.FILE_SHARE_ALL, nint.Zero, Kernel32.OPEN_EXISTING, Kernel32.FILE_FLAG_BACKUP_SEMANTICS, nint.Zero);
         if (handle.IsInvalid)
         {
             int error = Marshal.GetHRForLastWin32Error();
