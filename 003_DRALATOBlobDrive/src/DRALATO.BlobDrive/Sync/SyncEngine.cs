@@ -131,7 +131,8 @@ internal sealed class SyncEngine : IDisposable
         _callbacks[1] = new CF_CALLBACK_REGISTRATION { Type = CldApi.CF_CALLBACK_TYPE_CANCEL_FETCH_DATA, Callback = (nint)cancel };
         _callbacks[2] = new CF_CALLBACK_REGISTRATION { Type = CldApi.CF_CALLBACK_TYPE_NONE };
 
-        // Our own reads (uploads) must never download a file by accident.
+        // This process only ever downloads through CfHydratePlaceholder; anything else touching a
+        // cloud-only file on our behalf (an antivirus scanning our uploads) is refused, not fetched.
         int hr = CldApi.CfConnectSyncRoot(Root, _callbacks, GCHandle.ToIntPtr(_self),
             CldApi.CF_CONNECT_FLAG_BLOCK_SELF_IMPLICIT_HYDRATION, out _connectionKey);
         if (hr < 0)
