@@ -287,7 +287,7 @@ internal sealed class SyncEngine : IDisposable
                     PathMapper.ToKey(_drive.Prefix, folder) + "/"));
             }
 
-            var listedKeys = remote.Values.Select(r => r.Key).ToHashSet(StringComparer.Ordinal);
+            var byKey = remote.Values.ToDictionary(r => r.Key, StringComparer.Ordinal);
             var uploads = new List<LocalFile>();
             foreach (var file in Scan())
             {
@@ -296,7 +296,7 @@ internal sealed class SyncEngine : IDisposable
                     uploads.Add(file);   // new here, or edited here
                 }
                 else if (!file.Hydrated && file.State.Identity is { } key
-                         && (!listedKeys.Contains(key) || remote.TryGetValue(Path.GetRelativePath(Root, file.Path), out var item) && item.Size != file.Length))
+                         && (!byKey.TryGetValue(key, out var item) || item.Size != file.Length))
                 {
                     // Cloud-only and gone from storage, or changed size there: a fetch must never
                     // transfer another length than the placeholder has, so it's made again below.
