@@ -39,7 +39,8 @@ static class Program
         using (var mutex = new Mutex(initiallyOwned: true,
                    name: @"Local\DRALATO.BlobDrive", out bool createdNew))
         {
-            if (!createdNew)
+            // the installer's unregister hook has to run even while the tray app is open
+            if (!createdNew && !(args.Length == 2 && args[0].Equals("--unregister", StringComparison.OrdinalIgnoreCase)))
             {
                 // A second launch should just bring up the existing window.
                 if (!background)
