@@ -32,6 +32,7 @@ static class Program
         }
 
         bool background = args.Any(a => a.Equals("--background", StringComparison.OrdinalIgnoreCase));
+        bool unregister = args.Length == 2 && args[0].Equals("--unregister", StringComparison.OrdinalIgnoreCase);
 
         if (args.Length >= 1 && args[0].Equals("--uninstall", StringComparison.OrdinalIgnoreCase))
             return Uninstall();
@@ -40,7 +41,7 @@ static class Program
                    name: @"Local\DRALATO.BlobDrive", out bool createdNew))
         {
             // the installer's unregister hook has to run even while the tray app is open
-            if (!createdNew && !(args.Length == 2 && args[0].Equals("--unregister", StringComparison.OrdinalIgnoreCase)))
+            if (!createdNew && !unregister)
             {
                 // A second launch should just bring up the existing window.
                 if (!background)
@@ -62,7 +63,7 @@ static class Program
             }
 
             // installer hook: remove one drive and exit
-            if (args.Length == 2 && args[0].Equals("--unregister", StringComparison.OrdinalIgnoreCase))
+            if (unregister)
             {
                 var target = config.Drives.FirstOrDefault(d => d.Name.Equals(args[1], StringComparison.OrdinalIgnoreCase));
                 if (target is null) { System.Windows.MessageBox.Show($"No drive called '{args[1]}'.", "DRALATO BlobDrive"); return 1; }
