@@ -79,7 +79,7 @@ internal static class SyncRootRegistrar
                 StructSize = (uint)sizeof(CF_SYNC_POLICIES),
                 HydrationPrimary = CF_HYDRATION_POLICY_FULL,
                 PopulationPrimary = CF_POPULATION_POLICY_ALWAYS_FULL,
-                InSync = 0x00FF_FFFF,
+                InSync = CF_INSYNC_POLICY_TRACK_ALL,
             };
 
             var hr = CfRegisterSyncRoot(root, in registration, in policies,

@@ -133,7 +133,7 @@ internal partial class App : Application, IAppHost
 
             // A second copy starts another process, so listen for it and show this window instead.
             _showEvent = new System.Threading.EventWaitHandle(false,
-                System.Threading.EventResetMode.AutoReset, "Local\\DRALATO.BlobDrive.ShowWindow");
+                System.Threading.EventResetMode.AutoReset, Program.ShowWindowEvent);
             _showWait = System.Threading.ThreadPool.RegisterWaitForSingleObject(_showEvent,
                 (_, _) => Dispatcher.BeginInvoke(ShowMainWindow), null, -1, false);
 

@@ -22,12 +22,12 @@ internal static class CloudFile
     private const int InfoBufferSize = 4160;
 
     /// <summary>Offset of the in-line identity inside CF_PLACEHOLDER_BASIC_INFO.</summary>
-    private const int IdentityOffset = 28;
+    private const int IdentityOffset = CF_PLACEHOLDER_BASIC_INFO.FileIdentityOffset;
 
     private const uint MaxIdentityLength = InfoBufferSize - IdentityOffset;
 
     /// <summary>FILE_ATTRIBUTE_RECALL_ON_DATA_ACCESS, which FileAttributes has no member for.</summary>
-    private const FileAttributes RecallOnDataAccess = (FileAttributes)0x00400000;
+    private const FileAttributes RecallOnDataAccess = (FileAttributes)CldApi.FILE_ATTRIBUTE_RECALL_ON_DATA_ACCESS;
 
     /// <summary>True when the file's data is on disk — cloud-only files carry the recall-on-data-access attribute.</summary>
     public static bool IsHydrated(FileAttributes attributes) => (attributes & RecallOnDataAccess) == 0;
@@ -41,7 +41,7 @@ internal static class CloudFile
         var buffer = stackalloc byte[InfoBufferSize];
         int hr = CldApi.CfGetPlaceholderInfo(handle.DangerousGetHandle(),
             CldApi.CF_PLACEHOLDER_INFO_BASIC, buffer, InfoBufferSize, out _);
-        if (hr < 0 && hr != unchecked((int)0x800700EA)) return null; // not a placeholder
+        if (hr < 0 && hr != CldApi.HR_ERROR_MORE_DATA) return null; // not a placeholder
 
         var basic = (CF_PLACEHOLDER_BASIC_INFO*)buffer;
         int identityLength = (int)Math.Min(basic->FileIdentityLength, MaxIdentityLength);
