@@ -95,7 +95,7 @@ internal partial class AddDriveWindow : Window
         UpdateButtons();
     }
 
-    private new const int Count = 3;
+    private const int Count = 3;
 
     private void UpdateButtons() => btnNext.IsEnabled = _page != 1 || Editor.TestPassed;
 

@@ -10,7 +10,7 @@ private readonly AppConfig _config;
 public FirstRunWindow(AppConfig config)
 {
 InitializeComponent();
-_config = System.Text.Json.JsonSerializer.Deserialize<AppConfig>(System.Text.Json.JsonSerializer.Serialize(config, DRALATO.BlobDrive.Core.ConfigStore.Json), DRALATO.BlobDrive.Core.ConfigStore.Json)!;
+_config = System.Text.Json.JsonSerializer.Deserialize<AppConfig>(System.Text.Json.JsonSerializer.Serialize(config, ConfigStore.Json), ConfigStore.Json)!;
 txtFolder.Text = AppPaths.Base;
 chkStartup.IsChecked = _config.StartWithWindows;
 chkUpdates.IsChecked = _config.CheckForUpdatesOnStartup;
