@@ -170,8 +170,9 @@ internal partial class MainWindow : Window
         copy.Drives.RemoveAll(d => d.Name.Equals(drive.Name, StringComparison.OrdinalIgnoreCase));
         try
         {
-            _host.Secrets.RemoveDrive(drive.Name);
+            // The config first: if it can't be saved, the drive stays and still has its secrets.
             ConfigStore.Save(AppPaths.ConfigFile, copy);
+            _host.Secrets.RemoveDrive(drive.Name);
         }
         catch (Exception ex)
         {
