@@ -54,7 +54,16 @@ internal struct CF_CALLBACK_PARAMETERS
 {
     // The first uint is the size of whichever union member follows.
     [FieldOffset(0)] public uint ParamSize;
+    [FieldOffset(8)] public CF_CALLBACK_PARAMETERS_CANCEL Cancel;
     [FieldOffset(8)] public CF_CALLBACK_PARAMETERS_FETCHDATA FetchData;
+}
+
+internal struct CF_CALLBACK_PARAMETERS_CANCEL
+{
+    public uint Flags;
+    // Cancel.FetchData, the only member of its union: the range no longer needed.
+    public long FileOffset;
+    public long Length;
 }
 
 internal struct CF_CALLBACK_PARAMETERS_FETCHDATA

@@ -25,7 +25,8 @@ internal sealed class SyncEngine : IDisposable
     private readonly IStorageProvider _provider;
     private readonly CancellationTokenSource _stop = new();
     private readonly SemaphoreSlim _wake = new(0, 1);
-    private readonly ConcurrentDictionary<long, CancellationTokenSource> _fetches = new();
+    // By the whole request: one open file can have several ranges in flight under one transfer key.
+    private readonly ConcurrentDictionary<Fetch, CancellationTokenSource> _fetches = new();
     private readonly object _gate = new();
 
     private long _cachedBytes;
@@ -164,7 +165,7 @@ internal sealed class SyncEngine : IDisposable
             var fetch = new Fetch(key, info->ConnectionKey, info->TransferKey, info->RequestKey, info->FileSize,
                 parameters->FetchData.RequiredFileOffset, parameters->FetchData.RequiredLength);
             var cts = CancellationTokenSource.CreateLinkedTokenSource(engine._stop.Token);
-            engine._fetches[fetch.TransferKey] = cts;
+            engine._fetches[fetch] = cts;
             _ = Task.Run(() => engine.FetchAsync(fetch, cts));
         }
         catch (Exception ex) { Log.Error("Fetch callback", ex); }
@@ -176,7 +177,14 @@ internal sealed class SyncEngine : IDisposable
         try
         {
             var engine = (SyncEngine)GCHandle.FromIntPtr(info->CallbackContext).Target!;
-            if (engine._fetches.TryGetValue(info->TransferKey, out var cts)) cts.Cancel();
+            // Only the fetches of this transfer whose range meets the one the kernel gave up on.
+            var cancel = parameters->Cancel;
+            long cancelEnd = cancel.Length < 0 ? long.MaxValue : cancel.FileOffset + cancel.Length;
+            foreach (var (fetch, cts) in engine._fetches)
+            {
+                long fetchEnd = fetch.Length < 0 ? long.MaxValue : fetch.Offset + fetch.Length;
+                if (fetch.TransferKey == info->TransferKey && fetch.Offset < cancelEnd && cancel.FileOffset < fetchEnd) cts.Cancel();
+            }
         }
         catch (Exception ex) { Log.Error("Cancel-fetch callback", ex); }
     }
@@ -221,7 +229,7 @@ internal sealed class SyncEngine : IDisposable
         }
         finally
         {
-            _fetches.TryRemove(fetch.TransferKey, out _);
+            _fetches.TryRemove(fetch, out _);
             cts.Dispose();
         }
     }
