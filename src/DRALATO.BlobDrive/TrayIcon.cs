@@ -14,6 +14,7 @@ internal sealed class TrayIcon : IDisposable
     private readonly ContextMenuStrip _menu = new();
     private readonly Dictionary<string, string> _notified = [];
     private Action? _balloonAction;
+    private Font? _bold;
 
     public TrayIcon(App app)
     {
@@ -94,8 +95,11 @@ internal sealed class TrayIcon : IDisposable
 
     private void BuildMenu()
     {
+        // The menu is built anew at each opening: the old items go with their handles, and one bold font serves them all.
+        var old = _menu.Items.Cast<ToolStripItem>().ToList();
         _menu.Items.Clear();
-        var bold = new Font(_menu.Font, FontStyle.Bold);
+        old.ForEach(item => item.Dispose());
+        var bold = _bold ??= new Font(_menu.Font, FontStyle.Bold);
 
         foreach (var engine in _app.Engines)
         {
@@ -147,5 +151,6 @@ internal sealed class TrayIcon : IDisposable
         _icon.Visible = false;
         _icon.Dispose();
         _menu.Dispose();
+        _bold?.Dispose();
     }
 }
