@@ -152,7 +152,11 @@ internal sealed class SyncEngine : IDisposable
         if (_self.IsAllocated) _self.Free();
     }
 
-    private readonly record struct Fetch(string Key, long ConnectionKey, long TransferKey, long RequestKey, long FileSize, long Offset, long Length);
+    private readonly record struct Fetch(string Key, long ConnectionKey, long TransferKey, long RequestKey, long FileSize, long Offset, long Length)
+    {
+        /// <summary>Where the asked range ends; a length below 0 asks for the rest of the file.</summary>
+        public long End => Length < 0 ? FileSize : Offset + Length;
+    }
 
     [UnmanagedCallersOnly(CallConvs = [typeof(CallConvStdcall)])]
     private static unsafe void OnFetchData(CF_CALLBACK_INFO* info, CF_CALLBACK_PARAMETERS* parameters)
@@ -181,10 +185,7 @@ internal sealed class SyncEngine : IDisposable
             var cancel = parameters->Cancel;
             long cancelEnd = cancel.Length < 0 ? long.MaxValue : cancel.FileOffset + cancel.Length;
             foreach (var (fetch, cts) in engine._fetches)
-            {
-                long fetchEnd = fetch.Length < 0 ? long.MaxValue : fetch.Offset + fetch.Length;
-                if (fetch.TransferKey == info->TransferKey && fetch.Offset < cancelEnd && cancel.FileOffset < fetchEnd) cts.Cancel();
-            }
+                if (fetch.TransferKey == info->TransferKey && fetch.Offset < cancelEnd && cancel.FileOffset < fetch.End) cts.Cancel();
         }
         catch (Exception ex) { Log.Error("Cancel-fetch callback", ex); }
     }
@@ -196,8 +197,7 @@ internal sealed class SyncEngine : IDisposable
         {
             // Widen the asked range to whole 4 KiB blocks, stopping at the file's end.
             long start = fetch.Offset - fetch.Offset % Alignment;
-            long askedEnd = fetch.Length < 0 ? fetch.FileSize : fetch.Offset + fetch.Length;
-            long end = Math.Min(fetch.FileSize, (askedEnd + Alignment - 1) / Alignment * Alignment);
+            long end = Math.Min(fetch.FileSize, (fetch.End + Alignment - 1) / Alignment * Alignment);
 
             await using var stream = await _provider.OpenReadAsync(fetch.Key, start, end - start, ct);
             var buffer = new byte[(int)Math.Min(ChunkSize, Math.Max(end - start, 1))];
